@@ -18,6 +18,7 @@ namespace MeltaRa.Diagnostics
         public override sealed void Write(string message)
         {
             message = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss.fffffff ") + message;
+            base.Write(message);
         }
     }
 }

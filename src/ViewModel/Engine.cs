@@ -13,7 +13,6 @@ using MeltaRa.Model;
 using MeltaRa.Utils;
 using System.Collections.Generic;
 using ZalvoVia.Utils;
-using Windows.UI.Xaml.Controls;
 
 namespace MeltaRa.ViewModel
 {
@@ -168,7 +167,7 @@ namespace MeltaRa.ViewModel
         {
             Trace.TraceInformation("Engine: OnModemResponse: Result: {0}, iccid: {1}", e.Result, e.Iccid);
             iccid = e.Iccid;
-            if (e.Result == ModemResult.Ok)
+            if (e.Result == AppResult.Code.Ok)
             {
                 // A trailing F is a padding nibble some SIMs return. It is stripped so the ICCID
                 // matches the one saved after activation; only one trailing F is removed.
