@@ -217,14 +217,23 @@ namespace MeltaRa.Model
             return await client.ExecuteAsync(request);
         }
 
+        /// <summary>
+        /// Traces the method and URL only; the app token that ends a deactivation URL is left out,
+        /// and no header (they carry the key, secret and tokens) is written.
+        /// </summary>
         private void LogRequestContents(IRestRequest request)
         {
-
+            var url = request.Method == Method.DELETE ? this.deActivateUrl + "<appToken>" : request.Resource;
+            Trace.TraceInformation("Rest: Request: {0} {1}", request.Method, url);
         }
 
         private void LogResponseHeaders(IRestResponse response)
         {
-
+            Trace.TraceInformation("Rest: Response: {0} {1}", (int)response.StatusCode, response.StatusCode);
+            foreach (var header in response.Headers)
+            {
+                Trace.TraceInformation("Rest: Response header: {0}: {1}", header.Name, header.Value);
+            }
         }
     }
 
