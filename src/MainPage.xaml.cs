@@ -259,7 +259,7 @@ namespace MeltaRa
             }
 
             //Setup console output tracing
-            TextWriterTraceListener consoleTraceListener = new TextWriterTraceListener(Console.Out, "consoleTraceListener");
+            DateTimeConsoleTraceListener consoleTraceListener = new DateTimeConsoleTraceListener(Console.Out, "consoleTraceListener");
             Trace.Listeners.Add(consoleTraceListener);
             // AutoFlush writes each trace straight away, so the log is complete even if the app
             // exits via Close.

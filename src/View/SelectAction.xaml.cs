@@ -1,0 +1,12 @@
+using Windows.UI.Xaml.Controls;
+
+namespace MeltaRa.View
+{
+    public sealed partial class SelectAction : UserControl
+    {
+        public SelectAction()
+        {
+            InitializeComponent();
+        }
+    }
+}
