@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO;
 using System.Threading.Tasks;
 using MeltaRa.Utils;
 using Windows.Security.Credentials;
@@ -90,8 +92,22 @@ namespace MeltaRa.Tests
             (engine, _) = await Harness.StartEngine();
             Assert.Equal(AppResult.Code.Ok, (await Harness.Run(engine, engine.StartReActivation)).Result);
 
-            (engine, _) = await Harness.StartEngine();
-            Assert.Equal(AppResult.Code.Ok, (await Harness.Run(engine, engine.StartDeActivation)).Result);
+            var vault = new PasswordVault();
+            string[] secrets = { vault.Retrieve("ZalvoVia", "AccessToken").Password, vault.Retrieve("ZalvoVia", "AppToken").Password };
+            var log = new StringWriter();
+            var listener = new TextWriterTraceListener(log);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                (engine, _) = await Harness.StartEngine();
+                Assert.Equal(AppResult.Code.Ok, (await Harness.Run(engine, engine.StartDeActivation)).Result);
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
+            Assert.Contains("Rest: Request: DELETE", log.ToString());
+            Assert.All(secrets, secret => Assert.DoesNotContain(secret, log.ToString()));
 
             var (_, read) = await Harness.StartEngine();
             Assert.False(read.IsAlreadyActivated);
