@@ -58,7 +58,8 @@ namespace ConnectService
 
         /// <summary>
         /// A self-signed certificate for both host names, made at first start and kept under
-        /// LocalApplicationData, and added to the CurrentUser Root store so that clients trust it.
+        /// LocalApplicationData, and added to the CurrentUser Root store, in place of any earlier one
+        /// of the same subject, so that clients trust it.
         /// </summary>
         static X509Certificate2 Certificate()
         {
@@ -83,6 +84,8 @@ namespace ConnectService
             store.Open(OpenFlags.ReadWrite);
             if (store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).Count == 0)
             {
+                // An earlier certificate of the same name would be taken as this one's issuer.
+                store.RemoveRange(store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, certificate.Subject, false));
                 store.Add(X509CertificateLoader.LoadCertificate(certificate.RawData));
             }
             return certificate;
