@@ -371,7 +371,7 @@ namespace MeltaRa.ViewModel
                     if (apiActivationResponse.Status.Equals("ACTIVATED"))
                     {
                         Trace.TraceInformation("Engine: Activation: status: ACTIVATED");
-                        if (apiActivationResponse.Pending != null)
+                        if (apiActivationResponse.Pending != null && apiActivationResponse.Pending.Any())
                         {
                             Trace.TraceInformation("Engine: Activation: pending: {0}", apiActivationResponse.Pending.First().Operation);
                         }

@@ -287,7 +287,7 @@ namespace ConnectService
 
         static IResult Activated(Activation activation)
         {
-            return Results.Json(new { status = "ACTIVATED", appToken = activation.AppToken });
+            return Results.Json(new { status = "ACTIVATED", appToken = activation.AppToken, pending = Array.Empty<object>() });
         }
 
         static IResult Error(int statusCode, string field, string code, string message)
