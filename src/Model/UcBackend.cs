@@ -104,7 +104,7 @@ namespace MeltaRa.Model
             // with the key and secret.
             request.AddHeader("Authorization", "Bearer " + accessToken);
             request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
-            var body = $"grant_type=refresh_token&refresh_token=" + refreshToken;
+            var body = $"grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(refreshToken);
             request.AddParameter("text/plain", body, ParameterType.RequestBody);
 
             LogRequestContents(request);
