@@ -428,7 +428,7 @@ namespace MeltaRa.ViewModel
                     }
                     break;
 
-                case (HttpStatusCode)429:
+                case HttpStatusCode.TooManyRequests:
                 case HttpStatusCode.ServiceUnavailable:
                     if (retrySecs != 0)
                     {
@@ -482,7 +482,7 @@ namespace MeltaRa.ViewModel
                     ClearTokens();
                     break;
 
-                case (HttpStatusCode)429:
+                case HttpStatusCode.TooManyRequests:
                 case HttpStatusCode.ServiceUnavailable:
                     EngineResultNotification(AppResult.Code.ServiceUnavailable);
                     break;
