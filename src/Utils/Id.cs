@@ -40,26 +40,26 @@ namespace MeltaRa.Utils
 
 				for (int i = 0; i < itemCount; ++i)
 				{
-					int id = BitConverter.ToUInt16(result, i * 4);
+					int componentType = BitConverter.ToUInt16(result, i * 4);
 					// Types 10 and above are dropped. Repeated types are joined with "-".
-					if (id < hardwareIds.Length)
+					if (componentType < hardwareIds.Length)
 					{
-						if (!string.IsNullOrEmpty(hardwareIds[id]))
+						if (!string.IsNullOrEmpty(hardwareIds[componentType]))
 						{
-							hardwareIds[id] += "-";
+							hardwareIds[componentType] += "-";
 						}
 
-						hardwareIds[id] += BitConverter.ToString(result, i * 4 + 2, 2).Replace("-", "");
+						hardwareIds[componentType] += BitConverter.ToString(result, i * 4 + 2, 2).Replace("-", "");
 					}
 				}
 
 				// A missing component becomes "0000", so the result always has at least three
 				// dash-separated groups.
-				string mc = (string.IsNullOrEmpty(hardwareIds[ProcessorComponent]) ? "0000" : hardwareIds[ProcessorComponent]);
-				string mn = (string.IsNullOrEmpty(hardwareIds[DiskComponent]) ? "0000" : hardwareIds[DiskComponent]);
-				string sn = (string.IsNullOrEmpty(hardwareIds[BiosComponent]) ? "0000" : hardwareIds[BiosComponent]);
+				string processorId = (string.IsNullOrEmpty(hardwareIds[ProcessorComponent]) ? "0000" : hardwareIds[ProcessorComponent]);
+				string diskId = (string.IsNullOrEmpty(hardwareIds[DiskComponent]) ? "0000" : hardwareIds[DiskComponent]);
+				string biosId = (string.IsNullOrEmpty(hardwareIds[BiosComponent]) ? "0000" : hardwareIds[BiosComponent]);
 
-				return mc + "-" + mn + "-" + sn;
+				return processorId + "-" + diskId + "-" + biosId;
 			}
 		}
 	}

@@ -408,7 +408,7 @@ namespace MeltaRa.ViewModel
                     break;
 
                 case HttpStatusCode.Conflict:
-                    ApiError dbEntry = DeSerializeErrorMsg(e.Response.Content);
+                    ApiError serverError = DeSerializeErrorMsg(e.Response.Content);
 
                     // A 409 on a first activation is retried once as a reactivation.
                     // activationAction is switched first, so a 409 on that retry reaches the else
@@ -424,7 +424,7 @@ namespace MeltaRa.ViewModel
                     else
                     {
                         Trace.TraceError("Engine: Activation: conflict after reactivation attempt");
-                        EngineResultNotification(AppResult.Code.Conflict, dbEntry);
+                        EngineResultNotification(AppResult.Code.Conflict, serverError);
                     }
                     break;
 
@@ -749,9 +749,9 @@ namespace MeltaRa.ViewModel
             appToken = "";
 
             List<PasswordCredential> list = new List<PasswordCredential>();
-            var filter = passwordVault.RetrieveAll();
+            var storedCredentials = passwordVault.RetrieveAll();
 
-            foreach (var item in filter)
+            foreach (var item in storedCredentials)
             {
                 if (item.Resource.Equals("ZalvoVia"))
                 {
@@ -759,9 +759,9 @@ namespace MeltaRa.ViewModel
                 }
             }
 
-            foreach (var item2 in list)
+            foreach (var credential in list)
             {
-                passwordVault.Remove(item2);
+                passwordVault.Remove(credential);
             }
         }
 
