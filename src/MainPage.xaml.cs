@@ -121,8 +121,7 @@ namespace MeltaRa
                 case ContentPages.Activating:
                     NextButton.Visibility = Visibility.Collapsed;
                     BackButton.Visibility = Visibility.Collapsed;
-                    var wait = new Activating() { DataContext = engine };
-                    contentControl.Content = wait;
+                    contentControl.Content = new Activating() { DataContext = engine };
                     break;
 
                 case ContentPages.ActivationComplete:
@@ -140,15 +139,13 @@ namespace MeltaRa
                 case ContentPages.ReActivating:
                     NextButton.Visibility = Visibility.Collapsed;
                     BackButton.Visibility = Visibility.Collapsed;
-                    var reactivating = new Reactivating() { DataContext = engine };
-                    contentControl.Content = reactivating;
+                    contentControl.Content = new Reactivating() { DataContext = engine };
                     break;
 
                 case ContentPages.Removing:
                     NextButton.Visibility = Visibility.Collapsed;
                     BackButton.Visibility = Visibility.Collapsed;
-                    var removing = new Removing() { DataContext = engine };
-                    contentControl.Content = removing;
+                    contentControl.Content = new Removing() { DataContext = engine };
                     break;
 
                 case ContentPages.RemovingComplete:
